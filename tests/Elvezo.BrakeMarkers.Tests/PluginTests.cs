@@ -83,8 +83,9 @@ namespace Elvezo.BrakeMarkers.Tests
                     string seen = "";
                     var buf = new byte[4096];
                     stream.ReadTimeout = 5000;
-                    while (!seen.Contains("data: {\"status\":\"Waiting for iRacing\""))
-                        seen += Encoding.UTF8.GetString(buf, 0, stream.Read(buf, 0, buf.Length));
+                    for (int got = 1; got > 0 && !seen.Contains("data: {\"status\":\"Waiting for iRacing\""); )
+                        seen += Encoding.UTF8.GetString(buf, 0, got = stream.Read(buf, 0, buf.Length));
+                    Assert.Contains("data: {\"status\":\"Waiting for iRacing\"", seen);
                     Assert.StartsWith("HTTP/1.1 200 OK\r\nContent-Type: text/event-stream", seen);
                 }
                 Assert.StartsWith("{\"status\":\"Waiting for iRacing\",", Running.Get("/state"));
