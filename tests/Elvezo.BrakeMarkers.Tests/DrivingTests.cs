@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -68,14 +69,14 @@ namespace Elvezo.BrakeMarkers.Tests
             {
                 // lap 1 (20.5 s) has an incident, lap 2 (21.5 s) is clean; braking at 400 m
                 var clock = Stopwatch.StartNew();
-                double[] ends = { 20.5, 42.0, 42.5 };
+                double[] ends = { 20.5, 42.0, 42.5 }, reported = { 0, 20.5, 21.5 };
                 for (int k = 0; k / 60.0 < ends[2]; k++)
                 {
                     double t = k / 60.0;
                     int lap = t < ends[0] ? 1 : t < ends[1] ? 2 : 3;
                     double start = lap == 1 ? 0 : ends[lap - 2], dist = 2000 * (t - start) / (ends[lap - 1] - start);
                     // the game reports a lap's time a few frames after the line
-                    double last = lap == 1 || t - start < 0.1 ? (lap == 3 ? 20.5 : 0) : lap == 2 ? 20.5 : 21.5;
+                    double last = reported[Math.Max(0, lap - (t - start < 0.1 ? 2 : 1))];
                     int wait = (int)((t - clock.Elapsed.TotalSeconds) * 1000);
                     if (wait > 0) Thread.Sleep(wait);
                     host.Drive(lap, dist, 170, dist >= 400 && dist < 460 ? 80 : 0,
@@ -87,7 +88,7 @@ namespace Elvezo.BrakeMarkers.Tests
             }
             finally { host.End(); }
             var live = new JavaScriptSerializer().Deserialize<Dictionary<string, List<LapResult>>>(File.ReadAllText(Path.Combine(Running.DataDir, "live-laps.json")));
-            Assert.Equal(21.5, Assert.Single(live[Telemetry.Car + "|" + Telemetry.TrackName + "-" + Telemetry.Config]).LapTime);
+            Assert.Equal(21.5, Assert.Single(live[Telemetry.LiveKey]).LapTime);
         }
     }
 }

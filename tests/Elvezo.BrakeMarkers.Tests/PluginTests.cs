@@ -106,9 +106,8 @@ namespace Elvezo.BrakeMarkers.Tests
             // unchanged name, size and time, but no laps left in it
             File.WriteAllBytes(Running.TelemetryFile, new byte[new FileInfo(Running.TelemetryFile).Length]);
             File.SetLastWriteTimeUtc(Running.TelemetryFile, written);
-            string key = Telemetry.Car + "|" + Telemetry.TrackName + "-" + Telemetry.Config;
             File.WriteAllText(Path.Combine(Running.DataDir, "live-laps.json"),
-                "{\"" + key + "\":[{\"LapTime\":15,\"Points\":[{\"Dist\":100}]},{\"LapTime\":50,\"Points\":[{\"Dist\":100}]}]}");
+                "{\"" + Telemetry.LiveKey + "\":[{\"LapTime\":15,\"Points\":[{\"Dist\":100}]},{\"LapTime\":50,\"Points\":[{\"Dist\":100}]}]}");
 
             host = Running.Start(false);
             try

@@ -26,7 +26,7 @@ namespace Elvezo.BrakeMarkers.Tests
             var lap1 = Assert.Single(Ibt.Analyse(path));
             Assert.InRange(lap1.LapTime, 49.99, 50.02);
             Assert.Equal(Telemetry.Car, lap1.Car);
-            Assert.Equal(Telemetry.TrackName + "-" + Telemetry.Config, lap1.Track);
+            Assert.Equal(Telemetry.Track, lap1.Track);
             Assert.Equal(new[] { 0.0, 0.5 }, lap1.Sectors);
             Assert.InRange(lap1.SectorTimes[0], 24.99, 25.01);
             Assert.InRange(Assert.Single(lap1.Points).Dist, 498, 499);

@@ -67,8 +67,8 @@ namespace Elvezo.BrakeMarkers.Tests
         /// </summary>
         public static void Drive(this Host host, int lap, double dist, double kmh, double brake = 0, string tail = "0,0,0,3,0,0", string game = "IRacing")
         {
-            host.Frame(string.Format(CultureInfo.InvariantCulture, "0,{0},{1},{2}-{3},{4},{5},2000,{6},{7},4,{8}",
-                game, Telemetry.Car, Telemetry.TrackName, Telemetry.Config, lap, dist, kmh, brake, tail).Split(','));
+            host.Frame(string.Format(CultureInfo.InvariantCulture, "0,{0},{1},{2},{3},{4},2000,{5},{6},4,{7}",
+                game, Telemetry.Car, Telemetry.Track, lap, dist, kmh, brake, tail).Split(','));
         }
 
         public static string Get(string path)

@@ -15,6 +15,10 @@ namespace Elvezo.BrakeMarkers.Tests
     {
         public const int Tick = 60;
         public const string Car = "testcar", TrackName = "testtrack", Config = "gp";
+        /// <summary>The track id with its config, as the game and the plug-in name it.</summary>
+        public const string Track = TrackName + "-" + Config;
+        /// <summary>The plug-in's key for the car and track's stored live laps.</summary>
+        public const string LiveKey = Car + "|" + Track;
 
         public class Row
         {
