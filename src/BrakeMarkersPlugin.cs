@@ -128,6 +128,7 @@ namespace Elvezo.BrakeMarkers
             // Stopping the listener ends the blocking accept in ServerLoop. The exception that
             // follows is not logged because running is already false.
             try { if (listener != null) listener.Stop(); } catch { }
+            lock (clients) { foreach (var c in clients) try { c.Close(); } catch { } clients.Clear(); }
             SaveCache();
         }
 
@@ -255,9 +256,10 @@ namespace Elvezo.BrakeMarkers
                 curCar = car; curTrack = track;
                 Log($"Car/track changed: '{car}' / '{track}'");
                 StartLoad(car, track);
-                // Samples from the old car and track are dropped. With liveLapNo at -1, the next
-                // lap number seen only opens a lap and never finishes one.
-                liveLap.Clear(); liveLapNo = -1;
+                // Samples from the old car and track are dropped, with a finished lap still waiting
+                // for its time. With liveLapNo at -1, the next lap number seen only opens a lap and
+                // never finishes one.
+                liveLap.Clear(); liveLapNo = -1; pendingLap = null;
             }
 
             double dist = d.TrackPositionMeters;
@@ -589,7 +591,7 @@ namespace Elvezo.BrakeMarkers
                 {
                     Dist = pt.Dist, Entry = pt.Entry, Gear = pt.Gear, Peak = pt.Peak, MinSpeed = pt.MinSpeed,
                     Sector = s + 1,
-                    From = "S" + (s + 1) + " " + src.SectorTimes[s].ToString("F3", CultureInfo.InvariantCulture) + " (" + src.When + (src.Source == "live" ? " live" : "") + ")"
+                    From = "S" + (s + 1) + " " + (src.SectorTimes != null && src.SectorTimes.Length == ns ? src.SectorTimes[s] : best.LapTime / ns).ToString("F3", CultureInfo.InvariantCulture) + " (" + src.When + (src.Source == "live" ? " live" : "") + ")"
                 });
             }
             return res;
@@ -683,9 +685,9 @@ namespace Elvezo.BrakeMarkers
             // Each load gets a generation number. A worker stops, or discards its result, once a
             // newer load has started.
             int gen = Interlocked.Increment(ref loadGen);
-            // The old reference is dropped at once, so no countdown runs for the previous car
-            // while the new one loads.
-            reference = null;
+            // The old reference and lap list are dropped at once, so no countdown runs for the
+            // previous car while the new one loads, and no lap finished meanwhile joins its laps.
+            reference = null; curLaps = new List<LapResult>();
             if (car == "" || track == "") { status = "Waiting for car/track"; return; }
             status = "Looking for your fastest lap...";
             ThreadPool.QueueUserWorkItem(_ =>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -62,25 +63,28 @@ namespace Elvezo.BrakeMarkers.Tests
         }
 
         [Fact]
-        public void CleanLiveLapBecomesTheReferenceAndALapWithAnIncidentIsThrownAway()
+        public void CleanLiveLapBecomesTheReferenceAndALapWithAnIncidentOrOfAnotherTrackIsThrownAway()
         {
             var host = Running.Start();
             try
             {
-                // lap 1 (20.5 s) has an incident, lap 2 (21.5 s) is clean; braking at 400 m
+                // lap 1 (20.5 s) is clean on another track, which changes at the line before the
+                // game reports the lap's time; lap 2 (20.5 s) has an incident, lap 3 (21.5 s) is
+                // clean; braking at 400 m
                 var clock = Stopwatch.StartNew();
-                double[] ends = { 20.5, 42.0, 42.5 }, reported = { 0, 20.5, 21.5 };
-                for (int k = 0; k / 60.0 < ends[2]; k++)
+                double[] ends = { 20.5, 41.0, 62.5, 63.0 }, reported = { 0, 20.5, 20.5, 21.5 };
+                for (int k = 0; k / 60.0 < ends[3]; k++)
                 {
                     double t = k / 60.0;
-                    int lap = t < ends[0] ? 1 : t < ends[1] ? 2 : 3;
+                    int lap = 1 + ends.Count(e => t >= e);
                     double start = lap == 1 ? 0 : ends[lap - 2], dist = 2000 * (t - start) / (ends[lap - 1] - start);
                     // the game reports a lap's time a few frames after the line
                     double last = reported[Math.Max(0, lap - (t - start < 0.1 ? 2 : 1))];
                     int wait = (int)((t - clock.Elapsed.TotalSeconds) * 1000);
                     if (wait > 0) Thread.Sleep(wait);
                     host.Drive(lap, dist, 170, dist >= 400 && dist < 460 ? 80 : 0,
-                        string.Format(CultureInfo.InvariantCulture, "{0},0,{1},3,0,0", last, lap == 1 && t < 10 ? 0 : 1));
+                        string.Format(CultureInfo.InvariantCulture, "{0},0,{1},3,0,0", last, t < 30 ? 0 : 1),
+                        track: lap == 1 || lap == 2 && t - start < 0.05 ? "othertrack" : Telemetry.Track);
                 }
                 Assert.True(Running.WaitFor(() => (string)host["Status"] != "No clean lap saved for this car here yet"));
                 Assert.Equal("New best lap - sectors add up to 0:21.500", host["Status"]);

@@ -87,6 +87,9 @@ namespace Elvezo.BrakeMarkers.Tests
             Assert.Equal(new[] { 1, 2 }, r.Points.Select(p => p.Sector));
             Assert.Equal("S2 29.800 (A)", r.Points[1].From);
             Assert.Null(BrakeMarkersPlugin.BuildReference(new List<LapResult> { Lap("C", 15, null, 500) }));
+            // an older stored lap without sector times is the fastest, and no winner is near 1000 m
+            var d = BrakeMarkersPlugin.BuildReference(new List<LapResult> { b, a, Lap("D", 59.0, null, 500, 1000) });
+            Assert.Equal("S2 29.500 (D)", d.Points[1].From);
         }
 
         [Theory]

@@ -63,12 +63,12 @@ namespace Elvezo.BrakeMarkers.Tests
         }
 
         /// <summary>
-        /// One frame on the test car and track; tail is lastLapTime,inPitLane,incidents,surface,replay,spectating.
+        /// One frame on the test car, on the test track unless another is given; tail is lastLapTime,inPitLane,incidents,surface,replay,spectating.
         /// </summary>
-        public static void Drive(this Host host, int lap, double dist, double kmh, double brake = 0, string tail = "0,0,0,3,0,0", string game = "IRacing")
+        public static void Drive(this Host host, int lap, double dist, double kmh, double brake = 0, string tail = "0,0,0,3,0,0", string game = "IRacing", string track = Telemetry.Track)
         {
             host.Frame(string.Format(CultureInfo.InvariantCulture, "0,{0},{1},{2},{3},{4},2000,{5},{6},4,{7}",
-                game, Telemetry.Car, Telemetry.Track, lap, dist, kmh, brake, tail).Split(','));
+                game, Telemetry.Car, track, lap, dist, kmh, brake, tail).Split(','));
         }
 
         public static string Get(string path)
