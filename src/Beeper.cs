@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Media;
-using GameReaderCommon;
-using SimHub.Plugins;
 
 namespace Elvezo.BrakeMarkers
 {

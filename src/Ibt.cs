@@ -190,7 +190,5 @@ namespace Elvezo.BrakeMarkers
             var cp = Regex.Match(y, "- CarIdx: " + m.Groups[1].Value + "\\r?\\n(?:.*\\r?\\n)*?\\s+CarPath:\\s*(\\S+)");
             return cp.Success ? cp.Groups[1].Value.Trim() : "";
         }
-
-        static double u(Match m) { return double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture); }
     }
 }

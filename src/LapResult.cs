@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
-using System.Web.Script.Serialization;
-using GameReaderCommon;
-using SimHub.Plugins;
 
 namespace Elvezo.BrakeMarkers
 {
