@@ -27,7 +27,7 @@ namespace Elvezo.BrakeMarkers
         {
             // 90 ms gives 3969 samples. A 264-sample linear fade at each end avoids clicks.
             int n = 44100 * ms / 1000, fade = 264;
-            var ms2 = new MemoryStream(); var w = new BinaryWriter(ms2);
+            var wav = new MemoryStream(); var w = new BinaryWriter(wav);
             w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + n * 2);
             w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16);
             // This is a 44-byte header for PCM mono at 44100 Hz, 16-bit. The byte rate is 88200
@@ -40,7 +40,7 @@ namespace Elvezo.BrakeMarkers
                 // A peak of 32000 keeps full volume inside the short range.
                 w.Write((short)(Math.Sin(2.0 * Math.PI * hz * k / 44100.0) * env * vol * 32000));
             }
-            w.Flush(); return ms2.ToArray();
+            w.Flush(); return wav.ToArray();
         }
 
         static SoundPlayer Make(int hz, int ms)

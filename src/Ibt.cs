@@ -15,7 +15,7 @@ namespace Elvezo.BrakeMarkers
     // (disk writer still appending) — read only complete records.
     public static class Ibt
     {
-        class V { public int Type, Offset; }   // iRSDKVarType: 1=bool 2=int 3=bitfield 4=float 5=double
+        class VarHeader { public int Type, Offset; }   // iRSDKVarType: 1=bool 2=int 3=bitfield 4=float 5=double
 
         public static List<LapResult> Analyse(string path)
         {
@@ -47,12 +47,12 @@ namespace Elvezo.BrakeMarkers
                 byte[] vh = new byte[nVars * 144];
                 fs.Seek(hdrOff, SeekOrigin.Begin);
                 fs.Read(vh, 0, vh.Length);
-                var vars = new Dictionary<string, V>();
+                var vars = new Dictionary<string, VarHeader>();
                 for (int i = 0; i < nVars; i++)
                 {
                     int off = i * 144;
                     string nm = System.Text.Encoding.ASCII.GetString(vh, off + 16, 32).TrimEnd('\0');
-                    vars[nm] = new V { Type = BitConverter.ToInt32(vh, off), Offset = BitConverter.ToInt32(vh, off + 4) };
+                    vars[nm] = new VarHeader { Type = BitConverter.ToInt32(vh, off), Offset = BitConverter.ToInt32(vh, off + 4) };
                 }
                 string[] need = { "Lap", "LapDist", "LapDistPct", "Brake", "Speed", "Gear", "SessionTime", "OnPitRoad", "IsOnTrack" };
                 // A file missing any required channel returns no laps rather than throwing.
@@ -77,7 +77,7 @@ namespace Elvezo.BrakeMarkers
                 int[] lap = new int[n]; float[] dist = new float[n], pct = new float[n],
                                                 brake = new float[n], speed = new float[n]; sbyte[] gear = new sbyte[n];
                 double[] t = new double[n]; bool[] bad = new bool[n];
-                V vSurf, vInc;
+                VarHeader vSurf, vInc;
                 vars.TryGetValue("PlayerTrackSurface", out vSurf);
                 vars.TryGetValue("PlayerCarMyIncidentCount", out vInc);
                 byte[] row = new byte[bufLen];
