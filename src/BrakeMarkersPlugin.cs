@@ -65,7 +65,7 @@ namespace Elvezo.BrakeMarkers
 
         // ---------------- beeps ----------------
         volatile bool beepsOn = true;
-        volatile int volumePct = 40;
+        volatile int volumePct = Beeper.DefaultPercent;
         int beepIdx = -1;
         int beepLast = 4;          // last beep played: 0 = BRAKE, 1..3 = count, 4 = silent
         DateTime lastPreview = DateTime.MinValue;
@@ -154,7 +154,7 @@ namespace Elvezo.BrakeMarkers
             }
             catch { }
             // A missing, unreadable or non-numeric file gives 40.
-            return 40;
+            return Beeper.DefaultPercent;
         }
 
         public void SetVolume(int pct, bool preview)
@@ -388,7 +388,7 @@ namespace Elvezo.BrakeMarkers
                         // The live lap is split at the current reference's boundaries so its
                         // sector times compare with the reference. Without a reference, it is one
                         // sector spanning the whole lap.
-                        double[] pcts = (prev?.Sectors) ?? new double[] { 0 };
+                        double[] pcts = prev?.Sectors ?? new double[] { 0 };
                         var one = new LapResult
                         {
                             Car = curCar, Track = curTrack, LapTime = t,
@@ -564,7 +564,7 @@ namespace Elvezo.BrakeMarkers
                 // lies within 1e-4 of the lap fraction of the fastest lap's boundary (0.5 m on a 5
                 // km lap). Min guards shorter boundary arrays. When no lap qualifies, the fastest
                 // lap stands in.
-                fast[i] = (laps.Where(l => l.SectorTimes != null && l.SectorTimes.Length == ns && l.Sectors != null && Math.Abs(l.Sectors[Math.Min(i, l.Sectors.Length - 1)] - pcts[i]) < 1e-4).OrderBy(l => l.SectorTimes[i]).FirstOrDefault()) ?? best;
+                fast[i] = laps.Where(l => l.SectorTimes != null && l.SectorTimes.Length == ns && l.Sectors != null && Math.Abs(l.Sectors[Math.Min(i, l.Sectors.Length - 1)] - pcts[i]) < 1e-4).OrderBy(l => l.SectorTimes[i]).FirstOrDefault() ?? best;
                 // Without usable sector times, the fallback is an equal share of the fastest lap's
                 // time.
                 bestS[i] = fast[i].SectorTimes != null && fast[i].SectorTimes.Length == ns ? fast[i].SectorTimes[i] : best.LapTime / ns;
