@@ -4,12 +4,6 @@ using System.Media;
 
 namespace Elvezo.BrakeMarkers
 {
-    public class Sample
-    {
-        public double D, B, S, T;
-        public int G;
-    }
-
     // Two short sine tones: a countdown tick and a higher, longer brake cue.
     public static class Beeper
     {

@@ -2,6 +2,12 @@ using System.Collections.Generic;
 
 namespace Elvezo.BrakeMarkers
 {
+    public class Sample
+    {
+        public double D, B, S, T;
+        public int G;
+    }
+
     public class BrakePoint
     {
         public double Dist, Entry, Peak, MinSpeed;
